@@ -27,6 +27,7 @@ public sealed class Signalering(Uri basis)
         while (await _ws.ReceiveAsync(buffer.AsMemory(lengte), ct) is { MessageType: WebSocketMessageType.Text } r)
         {
             lengte += r.Count;
+            if (lengte == buffer.Length) Array.Resize(ref buffer, lengte * 2);
             if (!r.EndOfMessage) continue;
             BerichtOntvangen?.Invoke(JsonNode.Parse(buffer.AsSpan(0, lengte))!);
             lengte = 0;

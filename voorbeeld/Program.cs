@@ -1,4 +1,4 @@
-// The library's example: voorbeeld BASISADRES SESSIE (see README.md).
+// The library's example (see README.md).
 using System.Drawing.Imaging;
 using AlleRo;
 

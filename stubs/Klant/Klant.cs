@@ -86,7 +86,7 @@ public sealed class Klant
 
     private void Print(RTCDataChannel kanaal, string _, byte[] data) => Ontvangen?.Invoke($"{kanaal.label}: {Encoding.UTF8.GetString(data)}");
 
-    // Sends queue in the socket; one that fails (the other side gone) stays in its task.
+    // Sends queue in the socket; a failed one (the other side gone) stays in its task.
     private void Signaal(string json) =>
         _ws?.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(json)), WebSocketMessageType.Text, true, default);
 }
